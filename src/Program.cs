@@ -37,6 +37,7 @@ namespace WorkItemMigrator
             #region argument checks
             //validate urls
             if (!collectionURL.EndsWith("/")) collectionURL += "/";
+            _configuration.UriString = collectionURL;
             #endregion argument checks
             CreateWorkItem(workitemType, projectName);
         }
@@ -119,9 +120,9 @@ namespace WorkItemMigrator
                                     if (wordoption.ToString() == "HTML")
                                     {
                                         // Angle brackets are escaped before line breaks become <br
-                                        // />, so the inserted tag itself is not escaped. Only
-                                        // "\r\n" pairs are converted.
-                                        excelValue = reader.GetValue(excelPos).ToString().Replace("<", "&lt;").Replace(">", "&gt;").Replace("\r\n", "<br />");
+                                        // />, so the inserted tag itself is not escaped. Both
+                                        // "\r\n" and "\n" line breaks are converted.
+                                        excelValue = reader.GetValue(excelPos).ToString().Replace("<", "&lt;").Replace(">", "&gt;").Replace("\r\n", "<br />").Replace("\n", "<br />");
                                     }
                                     else
                                     {
