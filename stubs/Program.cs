@@ -3,7 +3,6 @@
 // sends, and prints one line per request to its standard output.
 // Usage: mono AzureDevOpsStub.exe PORT PAT
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;

@@ -9,7 +9,7 @@ namespace WorkItemMigrator.Tests;
 public class ImportTests
 {
     private static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
-    private const string Mapping = "Column,Field,Unused,Option\nTitle,System.Title,,Text\nDescription,System.Description,,HTML\n";
+    private static readonly string Mapping = File.ReadAllText(Path.Combine(Root, "src/mapping.csv"));
 
     private static (string Output, string ErrorLog, List<string> ServerLines) Import(string mapping, string pat = "local-pat")
     {
