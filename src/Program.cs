@@ -55,21 +55,20 @@ namespace WorkItemMigrator
 
                 using (var reader = ExcelReaderFactory.CreateReader(stream))
                 {
-                    Dictionary<string, int> excelColumnMapping = new Dictionary<string, int>();
-                    // Column positions come from the header row of the first sheet only.
-                    reader.Read(); //one time read for the heading
-                    // Keys are upper-cased so mapping names match headers regardless of case.
-                    FillExcelColumnPositionMapping(excelColumnMapping, reader);
-
-                    // NextResult moves to the next sheet, so every sheet is imported. Later sheets
-                    // have no header read, so all their rows are treated as data and use the first
-                    // sheet's column positions.
+                    // NextResult moves to the next sheet, so every sheet is imported, each with
+                    // the column positions of its own header row.
                     do
                     {
+                        Dictionary<string, int> excelColumnMapping = new Dictionary<string, int>();
+                        reader.Read(); //one time read for the heading
+                        // Keys are upper-cased so mapping names match headers regardless of case.
+                        FillExcelColumnPositionMapping(excelColumnMapping, reader);
+
                         while (reader.Read())
                         {
-                            // Column 0 is only used to label progress and error log entries.
-                            var Id = reader.GetValue(0);
+                            // Column 0 is only used to label progress and error log entries;
+                            // an empty cell gives an empty label.
+                            var Id = Convert.ToString(reader.GetValue(0));
                             bool outcome = false;
                             Console.Write("{0}{1}", "Now processing ID: ", Id.ToString());
 
@@ -138,6 +137,7 @@ namespace WorkItemMigrator
 
                                 k++;
                             }
+                            reader2.Dispose();
 
                             var result = "";
                             using (var http = new HttpClient())

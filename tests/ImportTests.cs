@@ -52,16 +52,19 @@ public class ImportTests
     {
         var (output, errorLog, serverLines) = Import(Mapping);
 
-        Assert.Equal("Now processing ID: 1. Done.\nNow processing ID: 2. Done.\nNow processing ID: 3. Done.\n", output);
+        // The second sheet has its own header row, with other column positions, and a row whose
+        // ID cell is empty.
+        Assert.Equal("Now processing ID: 1. Done.\nNow processing ID: 2. Done.\nNow processing ID: 3. Done.\nNow processing ID: . Done.\n", output);
         Assert.Equal("", errorLog);
         var fields = serverLines.Select(line => JObject.Parse(line)["fields"]!).ToList();
-        Assert.Equal(3, fields.Count);
+        Assert.Equal(4, fields.Count);
         Assert.Equal("Import the backlog", (string?)fields[0]["System.Title"]);
         Assert.Equal("First line<br />Second line with &lt;b&gt; & more", (string?)fields[0]["System.Description"]);
         Assert.Equal("Check that a < b > c", (string?)fields[1]["System.Title"]);
         Assert.Equal("", (string?)fields[1]["System.Description"]);
         Assert.Equal("Second sheet item", (string?)fields[2]["System.Title"]);
         Assert.Equal("Plain description", (string?)fields[2]["System.Description"]);
+        Assert.Equal("Item with no ID", (string?)fields[3]["System.Title"]);
         Assert.All(fields, f => Assert.Equal("Demo", (string?)f["System.TeamProject"]));
         Assert.All(fields, f => Assert.Equal("Task", (string?)f["System.WorkItemType"]));
     }
@@ -71,8 +74,8 @@ public class ImportTests
     {
         var (output, errorLog, serverLines) = Import(Mapping, pat: "another-pat");
 
-        Assert.Equal("Now processing ID: 1. Failed.\nNow processing ID: 2. Failed.\nNow processing ID: 3. Failed.\n", output);
-        Assert.Equal(3, serverLines.Count(line => line.StartsWith("401 ")));
+        Assert.Equal("Now processing ID: 1. Failed.\nNow processing ID: 2. Failed.\nNow processing ID: 3. Failed.\nNow processing ID: . Failed.\n", output);
+        Assert.Equal(4, serverLines.Count(line => line.StartsWith("401 ")));
         foreach (string id in new[] { "1", "2", "3" })
             Assert.Contains($"Now processing ID: \n{id}\nError Details: \nUnauthorized: the personal access token is not valid.\n", errorLog);
     }
