@@ -84,7 +84,7 @@ namespace WorkItemMigrator
                             int excelPos = 0;
                             string excelField = "";
                             string excelValue = "";
-                            string sprintField = "";
+                            string workItemField = "";
                             string wordoption = "";
 
                             while ((patchLine = reader2.ReadLine()) != null)
@@ -95,7 +95,7 @@ namespace WorkItemMigrator
                                 // which nothing here catches.
                                 string[] words = patchLine.Split(MyDelimiter);
                                 excelField = words[0].ToString().ToUpper();
-                                sprintField = words[1].ToString();
+                                workItemField = words[1].ToString();
                                 wordoption = words[3].ToString().ToUpper();
 
                                 try
@@ -133,7 +133,7 @@ namespace WorkItemMigrator
                                 }
 
                                  if(excelValue!=null)
-                                    operations[k] = new { op = "add", path = "/fields/" + sprintField.ToString(), value = excelValue };
+                                    operations[k] = new { op = "add", path = "/fields/" + workItemField.ToString(), value = excelValue };
 
                                 k++;
                             }
