@@ -77,9 +77,9 @@ namespace WorkItemMigrator
                             char[] MyDelimiter = { ',' };
                             // The mapping file is read again for every row so that k stays in step
                             // with the slots counted by CountLinesInFile.
-                            var reader2 = new StreamReader(mappingFile);
+                            var mappingReader = new StreamReader(mappingFile);
                             // Skips the mapping header line.
-                            var patchLine = reader2.ReadLine();
+                            var patchLine = mappingReader.ReadLine();
                             int k = 0;
                             int excelPos = 0;
                             string excelField = "";
@@ -87,7 +87,7 @@ namespace WorkItemMigrator
                             string workItemField = "";
                             string wordoption = "";
 
-                            while ((patchLine = reader2.ReadLine()) != null)
+                            while ((patchLine = mappingReader.ReadLine()) != null)
                             {
                                 // A mapping line needs at least four comma-separated parts:
                                 // spreadsheet column, field reference name, an unused third part,
@@ -137,7 +137,7 @@ namespace WorkItemMigrator
 
                                 k++;
                             }
-                            reader2.Dispose();
+                            mappingReader.Dispose();
 
                             var result = "";
                             using (var http = new HttpClient())
